@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Concurrent;
+using GALLANIX.MQ.Base;
+
+namespace GALLANIX.Util.DBTableTracker
+{
+    public class TableEventRegistrationManager
+    {
+        public NotifierLogger logger = new NotifierLogger();
+        private static TableEventRegistrationManager instance = null;
+        private static Object lockObj = new object();
+
+        public enum TableType
+        {
+            JMJobStats,
+            APP_ClientProp,
+            APP_ClientGroupAssoc,
+            JMBkpStats,
+            JMRestoreStats,
+            JMAdminJobStatsTable,
+            APP_Client,
+            UMUsers,
+            APP_SubClientProp,
+            APP_Application,
+        }
+
+        /// <summary>
+        /// public to create a separate instance of registration manager if needed.
+        /// </summary>
+        public TableEventRegistrationManager() {}
+        
+        /// <summary>
+        /// Singleton instance
+        /// </summary>
+        public static TableEventRegistrationManager Instance
+        {
+            get
+            {
+                if (instance == null)
+                {
+                    lock (lockObj)
+                    {
+                        if (instance == null)
+                        {
+                            instance = new TableEventRegistrationManager();
+                        }
+                    }
+                }
+
+                return instance;
+            }
+        }
+
+        private ConcurrentDictionary<TableType, List<EntityMsgConsumer>> registrationCache = new ConcurrentDictionary<TableType, List<EntityMsgConsumer>>();
+        
+        public void AddRegistration(TableType t, EntityMsgConsumer E){
+            logger.DebugLvl("AddRegistration", 5, "Registering [{0}] for table [{1}]", E.ToString(), t.ToString());
+            if (registrationCache.ContainsKey(t))
+            {
+                List<EntityMsgConsumer> consumerList = registrationCache[t];
+                if(!consumerList.Contains(E))
+                {
+                    consumerList.Add(E);
+                }
+            }
+            else
+            {
+                List<EntityMsgConsumer> consumerList = new List<EntityMsgConsumer>();
+                consumerList.Add(E);
+                registrationCache[t] = consumerList;
+            }
+        }
+        
+        public bool RemoveRegistration(TableType t, EntityMsgConsumer E){
+            logger.DebugLvl("RemoveRegistration", 5, "Removing Registration [{0}] for table [{1}]", E.ToString(), t.ToString());
+
+            List<EntityMsgConsumer> consumerList;
+            if (!registrationCache.TryGetValue(t, out consumerList))
+            {
+                return false;
+            }
+            return consumerList.Remove(E);
+        }
+        
+        public List<EntityMsgConsumer> GetRegistrations(TableType t){
+            if (registrationCache.ContainsKey(t))
+            {
+                return registrationCache[t];
+            }
+            else
+            {
+                return new List<EntityMsgConsumer>();
+            }
+        }
+    }
+}
