@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using GALLANIX.MQ.Base;
 
+using ApiMsg= XmlManagedMsg.ApiMsg;
+
 namespace GALLANIX.Util.DBTableTracker
 {
     public abstract class EntityMsgConsumer

@@ -1,0 +1,7 @@
+namespace CvEntitiesMsg
+{
+    public class SubClientEntity
+    {
+        public int subclientId;
+    }
+}
