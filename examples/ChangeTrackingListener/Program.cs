@@ -1,5 +1,4 @@
 using System;
-using GALLANIX.Util.DBTableTracker;
 
 namespace GALLANIX.Util.DBTableTracker.Example
 {
