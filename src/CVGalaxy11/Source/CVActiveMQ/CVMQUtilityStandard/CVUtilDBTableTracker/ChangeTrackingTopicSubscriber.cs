@@ -31,12 +31,12 @@ namespace GALLANIX.Util.DBTableTracker
         private void SetupSubscriber(String topicAddress, string caller = null) {
             string consumerMatcher = string.Format(
                 "{0}Matcher",
-                !string.IsNullOrEmpty(caller) ? caller.ToString() : topicName.ToString()
+                !string.IsNullOrEmpty(caller) ? caller : topicName
                 );
             string consumerName = string.Format(
                 "Consumer.{0}.VirtualTopic.{1}",
                 consumerMatcher,
-                topicName.ToString()
+                topicName
                 );
             string topic = string.Format(
                  "VirtualTopic.{0}",
