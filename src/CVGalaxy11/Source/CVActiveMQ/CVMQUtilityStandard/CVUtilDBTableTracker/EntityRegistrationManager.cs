@@ -54,39 +54,39 @@ namespace GALLANIX.Util.DBTableTracker
 
         private ConcurrentDictionary<TableType, List<EntityMsgConsumer>> registrationCache = new ConcurrentDictionary<TableType, List<EntityMsgConsumer>>();
         
-        public void AddRegistration(TableType t, EntityMsgConsumer E){
-            logger.DebugLvl("AddRegistration", 5, "Registering [{0}] for table [{1}]", E.ToString(), t.ToString());
-            if (registrationCache.ContainsKey(t))
+        public void AddRegistration(TableType tableType, EntityMsgConsumer consumer){
+            logger.DebugLvl("AddRegistration", 5, "Registering [{0}] for table [{1}]", consumer.ToString(), tableType.ToString());
+            if (registrationCache.ContainsKey(tableType))
             {
-                List<EntityMsgConsumer> consumerList = registrationCache[t];
-                if(!consumerList.Contains(E))
+                List<EntityMsgConsumer> consumerList = registrationCache[tableType];
+                if(!consumerList.Contains(consumer))
                 {
-                    consumerList.Add(E);
+                    consumerList.Add(consumer);
                 }
             }
             else
             {
                 List<EntityMsgConsumer> consumerList = new List<EntityMsgConsumer>();
-                consumerList.Add(E);
-                registrationCache[t] = consumerList;
+                consumerList.Add(consumer);
+                registrationCache[tableType] = consumerList;
             }
         }
         
-        public bool RemoveRegistration(TableType t, EntityMsgConsumer E){
-            logger.DebugLvl("RemoveRegistration", 5, "Removing Registration [{0}] for table [{1}]", E.ToString(), t.ToString());
+        public bool RemoveRegistration(TableType tableType, EntityMsgConsumer consumer){
+            logger.DebugLvl("RemoveRegistration", 5, "Removing Registration [{0}] for table [{1}]", consumer.ToString(), tableType.ToString());
 
             List<EntityMsgConsumer> consumerList;
-            if (!registrationCache.TryGetValue(t, out consumerList))
+            if (!registrationCache.TryGetValue(tableType, out consumerList))
             {
                 return false;
             }
-            return consumerList.Remove(E);
+            return consumerList.Remove(consumer);
         }
         
-        public List<EntityMsgConsumer> GetRegistrations(TableType t){
-            if (registrationCache.ContainsKey(t))
+        public List<EntityMsgConsumer> GetRegistrations(TableType tableType){
+            if (registrationCache.ContainsKey(tableType))
             {
-                return registrationCache[t];
+                return registrationCache[tableType];
             }
             else
             {
