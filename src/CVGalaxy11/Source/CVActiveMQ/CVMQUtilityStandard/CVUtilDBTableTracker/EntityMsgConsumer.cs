@@ -55,8 +55,6 @@ namespace GALLANIX.Util.DBTableTracker
                 }
             }
 
-            int subClientEntityCount = subclientRowList.Count;
-
         }
 
     }
